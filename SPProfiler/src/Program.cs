@@ -104,7 +104,7 @@ namespace SPProfiler
                 if (o == null)
                     return 0;
 
-                return (int)int.Parse(o.ToString());
+                return int.Parse(o.ToString());
             }
             catch (Exception)
             {
