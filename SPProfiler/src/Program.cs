@@ -27,7 +27,7 @@ namespace SPProfiler
 
                 string server = args[0];
                 string database = args[1];
-                string sql = args[2];
+                string sqlVersion = args[2];
 
 
                 SqlConnectionInfo con = new SqlConnectionInfo();
@@ -42,7 +42,7 @@ namespace SPProfiler
                 if (File.Exists(@"c:\temp\trace.txt"))
                     File.Delete(@"c:\temp\trace.txt");
 
-                switch (sql)
+                switch (sqlVersion)
                 {
                     case "10":
                         
